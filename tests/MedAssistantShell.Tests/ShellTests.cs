@@ -67,6 +67,8 @@ namespace MedAssistantShell.Tests
                     if (picker == null) return;
                     timer.Stop();
                     drive(picker);
+                    // A picker that the drive left open would hang the test; closing it cancels.
+                    picker.Close();
                 };
                 if (drive != null) timer.Start();
                 return Post(shell, json);
