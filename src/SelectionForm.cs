@@ -25,12 +25,12 @@ namespace MedAssistantShell
         private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
-        private static extern bool GetWindowRect(IntPtr hWnd, out RectLp rect);
+        private static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
 
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         private static extern bool IsIconic(IntPtr hWnd);
 
-        private struct RectLp
+        private struct RECT
         {
             public int Left, Top, Right, Bottom;
         }
@@ -40,7 +40,7 @@ namespace MedAssistantShell
             try
             {
                 IntPtr hwnd = FindWindow(null, "Q1");
-                RectLp rect;
+                RECT rect;
                 // A minimized window's rectangle does not show where it sits on screen, so such
                 // windows are skipped and the cursor rule applies instead.
                 if (hwnd != IntPtr.Zero && !IsIconic(hwnd) && GetWindowRect(hwnd, out rect))
