@@ -12,7 +12,7 @@ namespace MedAssistantShell
     public class SelectionForm : Form
     {
         private readonly Bitmap _screen;
-        private readonly Rectangle _virtualScreen;
+        private readonly Rectangle _targetBounds;
 
         private Point _start;
         private bool _dragging;
@@ -80,11 +80,11 @@ namespace MedAssistantShell
         public SelectionForm()
         {
             Screen target = PickTargetScreen();
-            _virtualScreen = target.Bounds;
+            _targetBounds = target.Bounds;
 
             // The borderless form covers exactly the captured monitor, so client coordinates are
             // used as snapshot pixel coordinates. Painting and cropping rely on this 1:1 match.
-            Bounds = _virtualScreen;
+            Bounds = _targetBounds;
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.Manual;
             TopMost = true;
@@ -95,12 +95,12 @@ namespace MedAssistantShell
             KeyPreview = true;
 
             // Snapshot the screen BEFORE we show ourselves on top of it.
-            _screen = new Bitmap(_virtualScreen.Width, _virtualScreen.Height, PixelFormat.Format32bppArgb);
+            _screen = new Bitmap(_targetBounds.Width, _targetBounds.Height, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(_screen))
             {
                 // This runs in the constructor, before the form is shown, so the form itself never
                 // appears in the snapshot.
-                g.CopyFromScreen(_virtualScreen.Left, _virtualScreen.Top, 0, 0, _virtualScreen.Size);
+                g.CopyFromScreen(_targetBounds.Left, _targetBounds.Top, 0, 0, _targetBounds.Size);
             }
         }
 
