@@ -11,7 +11,7 @@ namespace MedAssistantShell
     /// </summary>
     public class SelectionForm : Form
     {
-        private readonly Bitmap _screen;
+        private readonly Bitmap _snapshot;
         private readonly Rectangle _targetBounds;
 
         private Point _start;
@@ -95,8 +95,8 @@ namespace MedAssistantShell
             KeyPreview = true;
 
             // Snapshot the screen BEFORE we show ourselves on top of it.
-            _screen = new Bitmap(_targetBounds.Width, _targetBounds.Height, PixelFormat.Format32bppArgb);
-            using (Graphics g = Graphics.FromImage(_screen))
+            _snapshot = new Bitmap(_targetBounds.Width, _targetBounds.Height, PixelFormat.Format32bppArgb);
+            using (Graphics g = Graphics.FromImage(_snapshot))
             {
                 // This runs in the constructor, before the form is shown, so the form itself never
                 // appears in the snapshot.
@@ -113,7 +113,7 @@ namespace MedAssistantShell
             var output = new Bitmap(_selection.Width, _selection.Height, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(output))
             {
-                g.DrawImage(_screen, new Rectangle(0, 0, _selection.Width, _selection.Height),
+                g.DrawImage(_snapshot, new Rectangle(0, 0, _selection.Width, _selection.Height),
                     _selection, GraphicsUnit.Pixel);
             }
             return output;
@@ -122,7 +122,7 @@ namespace MedAssistantShell
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.DrawImage(_screen, ClientRectangle, new Rectangle(0, 0, _screen.Width, _screen.Height), GraphicsUnit.Pixel);
+            g.DrawImage(_snapshot, ClientRectangle, new Rectangle(0, 0, _snapshot.Width, _snapshot.Height), GraphicsUnit.Pixel);
 
             using (var shade = new SolidBrush(Color.FromArgb(110, 0, 0, 0)))
             {
@@ -133,7 +133,7 @@ namespace MedAssistantShell
             {
                 // Source and destination are the same rectangle because of the 1:1 mapping. This
                 // repaints the selected area without the shade.
-                g.DrawImage(_screen, _selection, _selection, GraphicsUnit.Pixel);
+                g.DrawImage(_snapshot, _selection, _selection, GraphicsUnit.Pixel);
                 using (var pen = new Pen(Color.FromArgb(20, 184, 166), 2f))
                 {
                     g.DrawRectangle(pen, _selection);
@@ -216,7 +216,7 @@ namespace MedAssistantShell
         protected override void Dispose(bool disposing)
         {
             // The form owns the snapshot, and crops already handed out are separate bitmaps.
-            if (disposing && _screen != null) _screen.Dispose();
+            if (disposing && _snapshot != null) _snapshot.Dispose();
             base.Dispose(disposing);
         }
     }
